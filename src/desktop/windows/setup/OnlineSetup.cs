@@ -8,9 +8,9 @@ using System.Threading;
 using System.Threading.Tasks;
 
 internal static class Package {
-    internal const string Url = "https://downloads.vendor.example/updates/windows/FenlaZoOffline-Setup-2.1.0.0.exe";
-    internal const string Sha256 = "a2f5dd5778ac25feb33f4201c6a14c6f93bbd9c015bf0ba2371812b9d0b98661";
-    internal const long Size = 272225792L;
+    internal static readonly string Url = Environment.GetEnvironmentVariable("FENLAZO_PACKAGE_URL") ?? "https://downloads.vendor.example/updates/windows/FenlaZoOffline-Setup-2.1.0.0.exe";
+    internal static readonly string Sha256 = Environment.GetEnvironmentVariable("FENLAZO_PACKAGE_SHA256") ?? "a2f5dd5778ac25feb33f4201c6a14c6f93bbd9c015bf0ba2371812b9d0b98661";
+    internal static readonly long Size = long.Parse(Environment.GetEnvironmentVariable("FENLAZO_PACKAGE_SIZE") ?? "272225792");
 }
 internal class OnlineSetup : Form {
     private readonly Label status = new Label { Left = 24, Top = 24, Width = 510, Height = 100 };
